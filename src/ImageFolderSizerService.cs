@@ -189,7 +189,7 @@ namespace ImageResizeWrapperLibrary
                 {
 
                     // 0 For aspect
-                    var size = 1080;
+                    uint size = 1080;
                     bool isPortrate = image.Height > image.Width;
 
                     if(isPortrate)

@@ -187,7 +187,7 @@ namespace ImageResizeWrapperLibrary
                 {
 
                     // 0 For aspect
-                    var size = 1080;
+                    uint size = 1080;
                     // A square image counts as landscape and is limited by height.
                     bool isPortrate = image.Height > image.Width;
 
