@@ -169,8 +169,8 @@ namespace ImageResizeWrapperLibrary
             CreatedSince = DateTime.Now.AddDays(-1* numberOFpassDays);
             RootDirectory = installationFileDirectory;
             Sizelimit = sizelimit;
-            TempDirectory = $"{RootDirectory}\\{"Temp"}";
-            LogDirectory =  $"{RootDirectory}\\{"Logs"}";
+            TempDirectory = Path.Combine(RootDirectory, "Temp");
+            LogDirectory =  Path.Combine(RootDirectory, "Logs");
 
             CreateFolder(TempDirectory);
             CreateFolder(LogDirectory);
@@ -181,7 +181,7 @@ namespace ImageResizeWrapperLibrary
         private string ResizeImageFile(InstallFileModel largeFile)
         {
 
-            string resizedImageFilepath = $"{TempDirectory}" + $"\\{Guid.NewGuid()}" + $".{largeFile.Info.Extension }";
+            string resizedImageFilepath = Path.Combine($"{TempDirectory}", $"{Guid.NewGuid()}" + $".{largeFile.Info.Extension }");
 
             using (MagickImageCollection collection = new MagickImageCollection(largeFile.Info))
             {

@@ -17,7 +17,7 @@ namespace ImageResizeWrapperLibrary
             LoggerFolder = folder;
             // One file per day: "d-MM-yyyy" gives, for example, Log-5-03-2024.txt, so runs on the
             // same day append to the same file.
-            LoggerFile = $"{LoggerFolder}\\Log-{DateTime.Now.ToString("d-MM-yyyy")}.txt";
+            LoggerFile = Path.Combine(LoggerFolder, $"Log-{DateTime.Now.ToString("d-MM-yyyy")}.txt");
         }
 
 
