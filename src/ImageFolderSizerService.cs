@@ -1,5 +1,4 @@
 using ImageMagick;
-using ImageResizeWrapperLibrary;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -181,7 +180,7 @@ namespace ImageResizeWrapperLibrary
         private string ResizeImageFile(InstallFileModel largeFile)
         {
 
-            string resizedImageFilepath = Path.Combine($"{TempDirectory}", $"{Guid.NewGuid()}" + $".{largeFile.Info.Extension }");
+            string resizedImageFilepath = Path.Combine(TempDirectory, $"{Guid.NewGuid()}.{largeFile.Info.Extension}");
 
             using (MagickImageCollection collection = new MagickImageCollection(largeFile.Info))
             {

@@ -179,7 +179,7 @@ namespace ImageResizeWrapperLibrary
             // A fresh GUID name keeps runs from overwriting each other's temp output.
             // FileInfo.Extension already starts with a dot, so the name ends in two dots before
             // the extension.
-            string resizedImageFilepath = Path.Combine($"{TempDirectory}", $"{Guid.NewGuid()}" + $".{largeFile.Info.Extension }");
+            string resizedImageFilepath = Path.Combine(TempDirectory, $"{Guid.NewGuid()}.{largeFile.Info.Extension}");
 
             using (MagickImageCollection collection = new MagickImageCollection(largeFile.Info))
             {
