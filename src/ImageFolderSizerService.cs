@@ -189,9 +189,9 @@ namespace ImageResizeWrapperLibrary
 
                     // 0 For aspect
                     uint size = 1080;
-                    bool isPortrate = image.Height > image.Width;
+                    bool isPortrait = image.Height > image.Width;
 
-                    if(isPortrate)
+                    if(isPortrait)
                     {
                         image.Resize(size, 0);
                     }
@@ -239,8 +239,8 @@ namespace ImageResizeWrapperLibrary
 
             // Counts every file not done: NoAccess files plus Large files whose resize or replace
             // failed.
-            var withErrros = AllFiles.Count(f => !f.Done);
-            Logger.Debug($"With Errors: \t{withErrros}/ {all}");
+            var withErrors = AllFiles.Count(f => !f.Done);
+            Logger.Debug($"With Errors: \t{withErrors}/ {all}");
 
             var old = AllFiles.Count(f => f.Status == FileStatus.Old);
             Logger.Debug($"Older than {CreatedSince}: \t{old}/ {all}");

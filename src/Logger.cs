@@ -53,9 +53,9 @@ namespace ImageResizeWrapperLibrary
             WriteToLog(text, fileOnly);
 
         }
-        static public void Section(string secion)
+        static public void Section(string section)
         {
-            var text = $"\n-----------------------------------{secion} at {DateTime.Now}-----------------------------------------------";
+            var text = $"\n-----------------------------------{section} at {DateTime.Now}-----------------------------------------------";
 
 
             WriteToLog(text);

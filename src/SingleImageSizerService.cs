@@ -189,9 +189,9 @@ namespace ImageResizeWrapperLibrary
                     // 0 For aspect
                     uint size = 1080;
                     // A square image counts as landscape and is limited by height.
-                    bool isPortrate = image.Height > image.Width;
+                    bool isPortrait = image.Height > image.Width;
 
-                    if (isPortrate)
+                    if (isPortrait)
                     {
                         // Width 0 lets Magick.NET keep the aspect ratio: a 3000x4000 portrait
                         // becomes 1080 wide and 1440 high.
