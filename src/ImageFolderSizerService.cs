@@ -255,8 +255,7 @@ namespace ImageResizeWrapperLibrary
         {
             // Rounds down to whole megabytes; Convert.ToInt32 would throw only for sizes beyond
             // about 2 million TB.
-            int bytes = Convert.ToInt32(fileInfo.Length / (1024 * 1024));
-            return bytes;
+            return Convert.ToInt32(fileInfo.Length / (1024 * 1024));
         }
 
         private  void CreateFolder(string path)

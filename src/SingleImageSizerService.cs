@@ -219,8 +219,7 @@ namespace ImageResizeWrapperLibrary
         private int GetFileSize(FileInfo fileInfo)
         {
             // Integer division rounds down: 5.9 MB gives 5, so files under 1 MB always report 0.
-            int bytes = Convert.ToInt32(fileInfo.Length / (1024 * 1024));
-            return bytes;
+            return Convert.ToInt32(fileInfo.Length / (1024 * 1024));
         }
     }
 }
