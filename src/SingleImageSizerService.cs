@@ -61,10 +61,9 @@ namespace ImageResizeWrapperLibrary
 
         private void ProcessLargeImages()
         {
-            // Deferred query over AllFiles; it is evaluated again by Count and by the loop, both
-            // after SortRootFolder has set every status.
+            // Deferred query over AllFiles; the loop evaluates it after SortRootFolder has set
+            // every status.
             var largeFiles = AllFiles.Where(f => f.Status  == FileStatus.Large);
-            var count = largeFiles.Count();
 
 
             foreach (InstallFileModel largeFile in largeFiles)
